@@ -1321,7 +1321,7 @@ namespace AllfathersEye
             {
                 string section = SectionFor(action.Category);
                 string commandsText = string.Join(" / ", action.Commands);
-                string unlockText = action.UnlockedAt == BossProgress.Tier.None
+                string unlockText = action.UnlockedAt == BossTier.None
                     ? " Available from the start. / Von Anfang an verfuegbar."
                     : " Unlocked once the world has beaten " + action.UnlockedAt + ". / "
                         + "Freigeschaltet, sobald die Welt " + action.UnlockedAt + " besiegt hat.";
@@ -1754,7 +1754,7 @@ namespace AllfathersEye
                     GUILayout.Label(detail.Length > 0 ? detail : "Contacting Twitch... / Kontaktiere Twitch...");
                     break;
 
-                case AuthState.Off:
+                case AuthState.NotConnected:
                 default:
                     if (detail.Length > 0)
                     {

@@ -461,7 +461,7 @@ namespace AllfathersEye
                 case "show":
                 {
                     AllfathersEye.Records.HallOfFame hall = plugin.Records.Hall;
-                    plugin.Board.Open(Vector3.zero, closeWithCamera: false);
+                    plugin.Board.Open(Vector3.zero, anchored: false);
                     Reply(args, "Hall of fame for #" + plugin.Records.Channel + ": "
                         + hall.Count + " viewer(s), " + hall.Living + " on the clock right now.");
                     return;
@@ -671,7 +671,10 @@ namespace AllfathersEye
             {
                 Character holder = NameStore.FindHolder(target);
                 if (holder == null) { Reply(args, "No loaded creature carries the name " + target + "."); return; }
-                Reply(args, NameStore.TryClear(holder)
+                ZDOID clearedId = holder.m_nview.GetZDO().m_uid;
+                bool clearedOne = NameStore.TryClear(holder, forget: false);
+                if (clearedOne) NameStore.ForgetIfHolder(target, clearedId);
+                Reply(args, clearedOne
                     ? "Cleared " + target + " from " + NameAssigner.DescribeCreature(holder) + "."
                     : "Could not clear " + target + " (not ours to write).");
                 return;

@@ -333,6 +333,7 @@ namespace AllfathersEye.Points
                 {
                     string login = chatters[i];
                     if (!MayEarn(login)) continue;
+                    _ledger.NoteSeen(login, now);
                     _ledger.TryPayPresence(login, amount, now, interval);
                 }
                 return;

@@ -443,7 +443,7 @@ public sealed class NameAssigner : IChatHandler
 
         if (!string.Equals(NameStore.GetViewer(target), viewer, StringComparison.OrdinalIgnoreCase)) return;
 
-        if (NameStore.TryClear(target, releaseClaim: false)) Debug($"cleared the previous creature of {viewer}");
+        if (NameStore.TryClear(target, forget: false)) Debug($"cleared the previous creature of {viewer}");
     }
 
     private static Character FindLoaded(ZDOID id)
@@ -483,7 +483,7 @@ public sealed class NameAssigner : IChatHandler
             if (IsWaitingForRebirth(LoginOf(entry.Viewer))) continue;
 
             var held = NameStore.FindHolder(entry.Viewer);
-            if (held != null && !NameStore.TryClear(held, releaseClaim: false))
+            if (held != null && !NameStore.TryClear(held, forget: false))
             {
                 Debug($"cannot release {entry.Viewer} from {DescribeCreature(held)} yet");
                 continue;
@@ -644,7 +644,7 @@ public sealed class NameAssigner : IChatHandler
             if (!IsOwnChannel(entry.Channel)) continue;
 
             var holder = NameStore.FindHolder(entry.Viewer);
-            if (holder != null && !NameStore.TryClear(holder, releaseClaim: false))
+            if (holder != null && !NameStore.TryClear(holder, forget: false))
             {
                 Debug($"cannot take {entry.Viewer} along from {DescribeCreature(holder)}");
                 continue;

@@ -38,7 +38,7 @@ namespace AllfathersEye.Naming
             {
             }
 
-            return HarmlessPrefabs.Contains(NameStore.GetPrefabName(character));
+            return HarmlessPrefabs.Contains(NameStore.GetPrefabName(character, null));
         }
 
         public static string Describe(Character character)

@@ -57,7 +57,7 @@ namespace AllfathersEye.Records
             }
             else if (FeedEventKinds.FreesTheName(kind))
             {
-                _hall.NoteDied(viewer, now, kind == FeedEventKind.CreatureKilledByPlayer);
+                _hall.NoteDied(viewer, now, kind == FeedEventKind.DiedToPlayer);
             }
         }
 

@@ -54,7 +54,7 @@ namespace AllfathersEye.Shop
                 }
             }
 
-            var wanted = difficulty == RaidDifficulty.Easy ? top - 1 : top;
+            var wanted = difficulty == RaidDifficulty.Gentle ? top - 1 : top;
             if (wanted < 0)
             {
                 wanted = 0;

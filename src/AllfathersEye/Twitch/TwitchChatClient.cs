@@ -51,6 +51,13 @@ namespace AllfathersEye.Twitch
         private double _sendTokens = SendBucketCapacity;
         private DateTime _lastRefillUtc = DateTime.UtcNow;
 
+        /// <summary>
+        /// Where the connection is really made; Twitch unless set otherwise. TLS still names and checks Host, so only a
+        /// server holding a certificate for Twitch's name is accepted there.
+        /// </summary>
+        public static string ConnectHost { get; set; } = Host;
+        public static int ConnectPort { get; set; } = TlsPort;
+
         private static readonly int ReadTimeoutMs = (int)TimeSpan.FromMinutes(7).TotalMilliseconds;
         private static readonly int[] BackoffSeconds = { 2, 5, 10, 20, 40, 60 };
         private static readonly TimeSpan SendWindow = TimeSpan.FromSeconds(30);
@@ -190,9 +197,9 @@ namespace AllfathersEye.Twitch
         {
             _state = (int)ConnectionState.Connecting;
             _tcp = new TcpClient { NoDelay = true, SendTimeout = 15000 };
-            IAsyncResult pending = _tcp.BeginConnect(Host, TlsPort, null, null);
+            IAsyncResult pending = _tcp.BeginConnect(ConnectHost, ConnectPort, null, null);
             if (!pending.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)))
-                throw new IOException("Timed out connecting to " + Host + ":" + TlsPort);
+                throw new IOException("Timed out connecting to " + ConnectHost + ":" + ConnectPort);
             _tcp.EndConnect(pending);
 
             var ssl = new SslStream(_tcp.GetStream(), false, ValidateCertificate);

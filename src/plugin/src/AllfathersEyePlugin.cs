@@ -10,7 +10,7 @@ using AllfathersEye.Points;
 using AllfathersEye.Records;
 using AllfathersEye.Shop;
 using AllfathersEye.Twitch;
-using AllfathersEye.Twitch.Helix;
+using static AllfathersEye.Twitch.Helix;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -183,7 +183,7 @@ namespace AllfathersEye
             }
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(ModGuid);
                 _harmony = null;
             }
             HoverNamePatch.Reset();
@@ -479,6 +479,11 @@ namespace AllfathersEye
             _callOut.Reset();
             if (_shop != null) { _shop.ResetWorldState(); }
             _network.Reset();
+            _records.Flush();
+            RavenHerald.Reset();
+            ChronicleStonePiece.Reset();
+            BossProgress.Reset();
+            _overlay.Reset();
         }
 
         // The chat connection only exists while someone is actually in a
@@ -698,7 +703,7 @@ namespace AllfathersEye
                         ChannelEventKind.Follow,
                         follower.Login,
                         follower.Name,
-                        channel));
+                        channel, 0));
                 }
             }
             _newFollowers.Clear();

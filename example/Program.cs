@@ -1,0 +1,118 @@
+// The start: does for the mod what BepInEx, Unity and the game do and no more. Enters the stand-in
+// world, loads AllfathersEyePlugin as BepInEx does, runs about ten frames a second (Update, then
+// OnGUI) and reads typed lines: a line goes into the game's F5 console, a few words are the host's.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using AllfathersEye;
+using UnityEngine;
+
+internal static class Program
+{
+    // Lines other stand-ins take ("twitch ...", "overlay ..."): true when the line was theirs.
+    public static readonly List<Func<string, bool>> ExtraLines = new List<Func<string, bool>>();
+
+    // The settings window as last drawn.
+    private static string _config = "";
+
+    private static int Main(string[] args)
+    {
+        StandInGame.ConfigFolder = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "run", "config");
+        StandInGame.EnterWorld();
+
+        // Twitch is the stand-in on this machine: the mod still names and checks the real hosts (test CA via SSL_CERT_FILE).
+        var twitch = TwitchStandIn.TwitchServer.Start();
+        AllfathersEye.Twitch.TwitchChatClient.ConnectHost = "127.0.0.1";
+        AllfathersEye.Twitch.TwitchChatClient.ConnectPort = twitch.ChatPort;
+        AllfathersEye.Twitch.HttpsClient.ConnectTo = "127.0.0.1:" + twitch.HttpsPort;
+        ExtraLines.Add(typedLine => typedLine.StartsWith("twitch ", StringComparison.OrdinalIgnoreCase) && Reply(twitch.Handle(typedLine.Substring(7))));
+        // The overlay shop's backend (allfatherseye.example) is served by the same stand-in web server.
+        var overlay = new TwitchStandIn.OverlayBackend(twitch.Https, System.Console.WriteLine);
+        ExtraLines.Add(overlay.HandleLine);
+
+        StandInGame.LoadPlugin<AllfathersEyePlugin>();
+
+        // The Twitch and overlay stand-ins add their line handlers to ExtraLines here.
+
+        // Lines are read on their own thread so frames keep running while nobody types.
+        var typed = new BlockingCollection<string>();
+        var reader = new Thread(() =>
+        {
+            string read;
+            while ((read = System.Console.ReadLine()) != null) typed.Add(read);
+            typed.CompleteAdding();
+        });
+        reader.IsBackground = true;
+        reader.Start();
+
+        bool quit = false;
+        while (!quit)
+        {
+            string line;
+            if (typed.TryTake(out line, 100))
+            {
+                quit = Run(line.Trim());
+            }
+            else if (typed.IsCompleted)
+            {
+                quit = true;
+            }
+            StandInGame.Frame();
+        }
+        StandInGame.Quit();
+        return 0;
+    }
+
+    // One typed line; true for quit.
+    private static bool Run(string line)
+    {
+        if (line.Length == 0) return false;
+        string word = line.Split(' ')[0].ToLowerInvariant();
+        string rest = line.Substring(word.Length).Trim();
+        switch (word)
+        {
+            case "quit": return true;
+            case "hover": Print(StandInGame.Hover()); return false;
+            case "screen": Print(StandInGame.Screen); return false;
+            case "config": _config = StandInGame.DrawConfig(); Print(_config); return false;
+            case "leave": StandInGame.LeaveWorld(); Print("Left the world."); return false;
+            case "enter": StandInGame.EnterWorld(); Print("Entered the world."); return false;
+            case "wait":
+                float seconds;
+                if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds)) StandInGame.Wait(seconds);
+                else Print("wait <seconds>");
+                return false;
+            case "key":
+                KeyCode key;
+                if (Enum.TryParse(rest, true, out key)) StandInGame.PressKey(key);
+                else Print("No key called '" + rest + "'.");
+                return false;
+            case "click":
+                // The press lands on the next draw of the button: the settings window's, else the next frame's.
+                bool shown = StandInGame.Click(rest);
+                if (_config.Contains(rest)) _config = StandInGame.DrawConfig();
+                Print(shown ? "Clicked '" + rest + "'." : "No button '" + rest + "' on show.");
+                return false;
+        }
+
+        foreach (Func<string, bool> extra in ExtraLines)
+        {
+            if (extra(line)) return false;
+        }
+        Print(StandInGame.Console(line));
+        return false;
+    }
+
+    private static bool Reply(string text)
+    {
+        Print(text);
+        return true;
+    }
+
+    private static void Print(string text)
+    {
+        if (!string.IsNullOrEmpty(text)) System.Console.WriteLine(text);
+    }
+}
