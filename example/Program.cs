@@ -79,6 +79,9 @@ internal static class Program
             case "config": _config = StandInGame.DrawConfig(); Print(_config); return false;
             case "leave": StandInGame.LeaveWorld(); Print("Left the world."); return false;
             case "enter": StandInGame.EnterWorld(); Print("Entered the world."); return false;
+            // A second player joins, and the game's own "setkey" (a beaten boss), for the shop's raids.
+            case "player": StandInGame.AddPlayer(rest, new Vector3(30f, 0f, 20f)); Print(rest + " joined the world."); return false;
+            case "setkey": ZoneSystem.instance.SetGlobalKey(rest); Print("Setting global key " + rest + "."); return false;
             case "wait":
                 float seconds;
                 if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds)) StandInGame.Wait(seconds);

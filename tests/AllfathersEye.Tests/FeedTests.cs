@@ -100,25 +100,15 @@ namespace AllfathersEye.Tests
                 StandInGame.Wait(0.2f);
                 Assert.Contains("Hrafnhildr now lives in a", StandInGame.Screen);
 
-                // The game's fonts load after the plugin; the feed picks its face up once they are there.
-                Assert.Contains("No usable UnityEngine.Font", host.Ae("fonts"));
-                var fonts = new[] { new Font("Norse"), new Font("AveriaSerifLibre-Bold"), new Font("Norsebold") };
-                try
-                {
-                    Assert.Equal("3 font(s) available for Feed/GameFontName:\n  AveriaSerifLibre-Bold\n  Norse\n  Norsebold",
-                        host.Ae("fonts"));
-                    StandInGame.Wait(2.5f);
-                    Assert.Equal("AveriaSerifLibre-Bold", host.Plugin.Feed.ChosenFont.name);
-                    Assert.Equal("Norsebold", host.Plugin.Feed.ChosenTitleFont.name);
-                    ModConfig.FeedGameFontName.Value = "norse";
-                    Assert.Equal("Norse", host.Plugin.Feed.ChosenFont.name);
-                    ModConfig.FeedUseGameFont.Value = false;
-                    Assert.Null(host.Plugin.Feed.ChosenFont);
-                }
-                finally
-                {
-                    foreach (Font font in fonts) UnityEngine.Object.Destroy(font);
-                }
+                // The game's own faces: the readable one for lines, the Norse one for titles.
+                Assert.Equal("4 font(s) available for Feed/GameFontName:\n  AveriaSerifLibre-Bold\n  AveriaSerifLibre-Regular\n  Norse\n  Norsebold",
+                    host.Ae("fonts"));
+                Assert.Equal("AveriaSerifLibre-Bold", host.Plugin.Feed.ChosenFont.name);
+                Assert.Equal("Norsebold", host.Plugin.Feed.ChosenTitleFont.name);
+                ModConfig.FeedGameFontName.Value = "norse";
+                Assert.Equal("Norse", host.Plugin.Feed.ChosenFont.name);
+                ModConfig.FeedUseGameFont.Value = false;
+                Assert.Null(host.Plugin.Feed.ChosenFont);
             }
         }
 

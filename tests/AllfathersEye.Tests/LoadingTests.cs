@@ -23,19 +23,23 @@ namespace AllfathersEye.Tests
                 Assert.Contains("Allfather's Eye 0.27.4", host.Ae("status"));
                 Assert.Contains("Allfather's Eye 0.27.4", StandInGame.Console("allfatherseye status"));
 
-                // Leaving the world takes the world's names and queue with it.
+                // Leaving the world takes the world's names, queue and forced tier with it and
+                // writes the hall of fame.
                 ModConfig.Channel.Value = "streamer";
                 host.Chat("alice", "hi");
+                host.Ae("tier 3");
                 StandInGame.Wait(1f);
                 Assert.Equal(1, NameStore.TrackedCount);
                 host.LeaveWorld();
                 Assert.Equal(0, NameStore.TrackedCount);
                 Assert.Equal(0, host.Plugin.Assigner.QueueCount);
+                string records = Path.Combine(host.Folder, "quabevan.AllfathersEye.records.streamer.json");
+                Assert.Contains("alice", File.ReadAllText(records));
+                host.EnterWorld();
+                Assert.Contains("(from the world)", host.Ae("tier"));
 
                 StandInGame.Quit();
                 Assert.False(Harmony.HasAnyPatches(AllfathersEyePlugin.ModGuid));
-                string records = Path.Combine(host.Folder, "quabevan.AllfathersEye.records.streamer.json");
-                Assert.Contains("alice", File.ReadAllText(records));
                 Assert.Empty(StandInRuntime.Errors);
             }
         }

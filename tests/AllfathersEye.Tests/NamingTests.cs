@@ -32,8 +32,10 @@ namespace AllfathersEye.Tests
 
                 Assert.Contains("name=alice", host.Ae("nearby"));
                 Assert.Contains("queued: 0", host.Ae("status"));
+                Assert.Contains("remembered: 2", host.Ae("status"));
                 Assert.Contains("Cleared alice", host.Ae("clear alice"));
                 Assert.Null(NameStore.FindHolder("alice"));
+                Assert.Contains("remembered: 1", host.Ae("status"));
 
                 NameStore.FindHolder("bob").Kill(Player.m_localPlayer);
                 StandInGame.Frame();
@@ -140,6 +142,28 @@ namespace AllfathersEye.Tests
     // The claim book the server keeps: one viewer, one creature, one channel at a time.
     public class ClaimBookTests
     {
+        [Fact]
+        public void A_viewer_held_by_another_live_channel_waits_until_it_is_quiet()
+        {
+            using (var host = new ModHost())
+            {
+                ModConfig.Channel.Value = "streamer";
+                StandInGame.Frame();
+
+                // Another player's mod, reading channel "other", tells the host it put alice on a creature.
+                ZRoutedRpc.instance.InvokeRoutedRPC("AllfathersEye_Claim1", "", "alice", "other", "99:1", 5L);
+                host.Chat("alice", "hi");
+                StandInGame.Wait(5f);
+                Assert.Null(NameStore.FindHolder("alice"));
+                Assert.Contains("alice -> #other (live)", host.Ae("claims"));
+
+                // Channel "other" has fallen quiet; the retry a minute later takes her over.
+                StandInGame.Wait(60f);
+                Assert.NotNull(NameStore.FindHolder("alice"));
+                Assert.Contains("alice -> #streamer", host.Ae("claims"));
+            }
+        }
+
         [Fact]
         public void A_live_channel_keeps_its_viewer_until_it_falls_quiet()
         {

@@ -30,6 +30,18 @@ namespace AllfathersEye.Tests
             return find();
         }
 
+        /// <summary>Waits for a line of that text (any variant) with the given placeholder values; the rest may be anything.</summary>
+        private static string Said(TwitchRun run, string code, string key, params string[] values)
+        {
+            var variants = Texts.VariantsOf(code, key).Select(v =>
+            {
+                string pattern = Regex.Escape(v);
+                for (int i = 0; i + 1 < values.Length; i += 2) pattern = pattern.Replace(Regex.Escape("{" + values[i] + "}"), Regex.Escape(values[i + 1]));
+                return Regex.Replace(pattern, @"\\\{\w+}", ".*");
+            });
+            return Said(run, "^(" + string.Join("|", variants) + ")");
+        }
+
         private static void Enable(TwitchRun run, string section, string key, bool on)
         {
             ((BepInEx.Configuration.ConfigEntry<bool>)run.Plugin.Config[section, key]).Value = on;
@@ -49,38 +61,79 @@ namespace AllfathersEye.Tests
                 player.Damage(new HitData { m_damage = 10f });
 
                 run.Host.Chat("alice", "!wood");
-                Said(run, "@alice, .*Wood.*50 points");
+                Said(run, "en", "shop.bought", "viewer", "alice", "action", "Wood", "price", "50", "balance", "950");
                 Assert.Equal(20, bag.CountItems("$item_wood"));
                 run.Host.Chat("alice", "!heilen");
-                Said(run, "@alice, .*Heilung.*150 Punkte");
+                Said(run, "de", "shop.bought", "viewer", "alice", "action", "Heilung", "price", "150");
                 Assert.Equal(player.GetMaxHealth(), player.GetHealth());
                 run.Host.Chat("alice", "!rested");
-                Said(run, "@alice, .*Rested.*100 points");
+                Said(run, "en", "shop.bought", "viewer", "alice", "action", "Rested", "price", "100");
                 Assert.True(player.GetSEMan().HaveStatusEffect("Rested".GetStableHashCode()));
                 run.Host.Chat("alice", "!stones");
-                Said(run, "@alice, .*Pockets full of stones.*150 points");
+                Said(run, "en", "shop.bought", "viewer", "alice", "price", "150", "balance", "550");
                 Assert.True(bag.CountItems("$item_stone") >= 50);
                 run.Host.Chat("alice", "!boar");
-                Said(run, "@alice, .*Boars.*75 points");
+                Said(run, "en", "shop.bought", "viewer", "alice", "price", "75", "balance", "475");
                 Assert.Equal(3, Regex.Matches(StandInGame.Hover(), @"Boar \(sent by (<[^>]+>)?alice").Count);
                 Assert.Equal(1000 - 50 - 150 - 100 - 150 - 75, run.Balance("alice"));
                 Assert.Contains("alice bought Wood", StandInGame.Screen);
 
                 run.Host.Chat("bob", "!food");
-                Said(run, "@bob, Food .* costs 75 points and you hold 10");
+                Said(run, "en", "shop.too_poor", "viewer", "bob", "price", "75", "balance", "10");
                 run.Host.Chat("alice", "!wood");
-                Said(run, "@alice, Wood was bought just now. It is ready again in 1 min");
+                Said(run, "en", "shop.cooldown.action", "viewer", "alice", "action", "Wood", "wait", "1 min");
                 run.Host.Chat("alice", "!copper");
-                Said(run, "@alice, Copper.* unlocks once Eikthyr");
+                Said(run, "en", "shop.locked", "viewer", "alice", "boss", "Eikthyr");
                 Enable(run, "9 - Odins Blessing", "food.Enabled", false);
                 run.Host.Chat("alice", "!food");
-                Said(run, "@alice, Food .*is not on offer");
+                Said(run, "en", "shop.action_off", "viewer", "alice");
                 run.Say("say mia mod !shoppause");
-                Said(run, "The shop is paused");
+                Said(run, "en", "chat.shop.paused");
                 run.Host.Chat("alice", "!wet");
-                Said(run, "@alice, the shop is paused");
+                Said(run, "en", "shop.paused", "viewer", "alice");
                 Assert.Equal(475, run.Balance("alice"));
                 Assert.Equal(10, run.Balance("bob"));
+            }
+        }
+
+        [Fact]
+        public void WrathWaitsForSafetyCapsAndSharedCooldownsHoldAndFailuresAndFreeActionsSettleRight()
+        {
+            using (TwitchRun run = SignedIn())
+            {
+                ModConfig.ViewerCooldownSeconds.Value = 0;
+                ModConfig.MaxHostileSpawns.Value = 3;
+                run.Host.Ae("points alice 1000");
+                Player player = Player.m_localPlayer;
+
+                // At full health a heal fails: the points come back.
+                run.Host.Chat("alice", "!heal");
+                Said(run, "en", "shop.failed", "viewer", "alice", "action", "Healing");
+                Assert.Equal(1000, run.Balance("alice"));
+
+                // A free action needs no points, and TrySpend refuses to take nothing.
+                ((BepInEx.Configuration.ConfigEntry<int>)run.Plugin.Config["9 - Odins Blessing", "wood.Price"]).Value = 0;
+                run.Host.Chat("nils", "!wood");
+                Said(run, "en", "shop.bought", "viewer", "nils", "price", "0", "balance", "0");
+
+                run.Host.Chat("alice", "!necks");
+                Said(run, "en", "shop.too_many", "viewer", "alice", "action", "Necks");
+                Character boss = StandInGame.Spawn("Eikthyr", player.transform.position + new Vector3(20f, 0f, 0f));
+                run.Host.Chat("alice", "!boar");
+                Said(run, "en", "shop.boss_nearby", "viewer", "alice");
+                boss.Kill();
+                player.Damage(new HitData { m_damage = player.GetMaxHealth() * 0.7f });
+                run.Host.Chat("alice", "!boar");
+                Said(run, "en", "shop.unsafe", "viewer", "alice");
+
+                // Loki's Mischief shares one cooldown across the category; other categories do not.
+                run.Host.Chat("alice", "!hares");
+                Said(run, "en", "shop.bought", "viewer", "alice", "action", "Hares");
+                run.Host.Chat("alice", "!chickens");
+                Said(run, "en", "shop.cooldown.category", "viewer", "alice", "wait", "2 min");
+                run.Host.Chat("alice", "!rested");
+                Said(run, "en", "shop.bought", "viewer", "alice", "action", "Rested");
+                Assert.Equal(1000 - 25 - 100, run.Balance("alice"));
             }
         }
 
@@ -90,18 +143,18 @@ namespace AllfathersEye.Tests
             using (TwitchRun run = SignedIn())
             {
                 run.Host.Chat("alice", "!shop");
-                Said(run, @"@alice, the shop offers Odin's Blessing \(!shop blessing\), Odin's Wrath \(!shop wrath\), Loki's Mischief \(!shop mischief\)");
+                Said(run, "en", "shop.list.hint", "viewer", "alice", "categories", "Odin's Blessing (!shop blessing), Odin's Wrath (!shop wrath), Loki's Mischief (!shop mischief)");
 
                 Enable(run, "10 - Odins Wrath", "boar.Enabled", false);
                 run.Host.Chat("alice", "!shop wrath");
-                string wrath = Said(run, "^Odin's Wrath - prices in points: ");
+                string wrath = Said(run, "en", "shop.list", "category", "Odin's Wrath");
                 Assert.Contains("!necks 50, !greylings 60", wrath);
                 Assert.Contains("!raid 500", wrath);
                 Assert.DoesNotContain("!boar", wrath);
 
                 Enable(run, "11 - Lokis Mischief", "Enabled", false);
                 run.Host.Chat("bob", "!laden");
-                string hint = Said(run, "@bob, ");
+                string hint = Said(run, "de", "shop.list.hint", "viewer", "bob");
                 Assert.Contains("(!laden zorn)", hint);
                 Assert.DoesNotContain("schabernack", hint);
             }
@@ -121,20 +174,20 @@ namespace AllfathersEye.Tests
                 run.Host.Ae("vote");
 
                 run.Host.Chat("alice", "!raid");
-                Said(run, @"@alice, whom shall the raid fall upon\? Answer with the letter: A\) Ragnar  B\) Streamer");
+                Said(run, "en", "shop.raid.ask", "viewer", "alice", "targets", "A) Ragnar  B) Streamer");
                 Assert.Equal(2000, run.Balance("alice"));
                 run.Host.Chat("alice", "A");
                 RandomEvent raid = RandEventSystem.instance.GetCurrentRandomEvent();
                 Assert.NotNull(raid);
                 Assert.Equal(ragnar.transform.position, raid.m_pos);
-                Said(run, "@alice, .*Raid.*500 points");
+                Said(run, "en", "shop.bought", "viewer", "alice", "action", "Raid", "price", "500", "balance", "1500");
                 Assert.Equal(1500, run.Balance("alice"));
                 // The letter answered the shop; the vote open at the same time did not count it.
                 Assert.Contains("0 voter(s)", run.Host.Ae("vote"));
 
                 run.Host.Chat("bob", "!raid");
                 run.Host.Chat("bob", "b");
-                Said(run, "@bob, Raid was bought just now. It is ready again in 10 min");
+                Said(run, "en", "shop.cooldown.action", "viewer", "bob", "action", "Raid", "wait", "10 min");
                 Assert.Equal(2000, run.Balance("bob"));
 
                 // A host that never answers: the points come back once the wait is over.
@@ -143,7 +196,7 @@ namespace AllfathersEye.Tests
                 run.Host.Chat("carol", "B");
                 Assert.Equal(1500, run.Balance("carol"));
                 StandInGame.Wait(9f);
-                Said(run, "@carol, the host of this world never answered, so Raid did not happen. Your points are back.");
+                Said(run, "en", "shop.host_silent", "viewer", "carol", "action", "Raid");
                 Assert.Equal(2000, run.Balance("carol"));
                 ZNet.instance.m_isServer = true;
             }
@@ -160,10 +213,10 @@ namespace AllfathersEye.Tests
                 StandInGame.Frame();
                 ModConfig.VoteEnabled.Value = true;
                 StandInGame.Wait(299f);
-                Assert.DoesNotContain(run.Said, l => l.Contains("Write the letter"));
+                Assert.DoesNotContain(run.Said, l => l.Contains("30 seconds"));
                 StandInGame.Wait(2f);
-                string open = Said(run, "Write the letter");
-                Assert.Matches(@"A\) .+  B\) .+  C\) .+ - 30 seconds", open);
+                string open = Said(run, "en", "vote.open", "seconds", "30");
+                Assert.Matches(@"A\) .+  B\) .+  C\) .+", open);
 
                 run.Host.Chat("alice", "A");
                 run.Host.Chat("bob", "!a");
@@ -173,8 +226,8 @@ namespace AllfathersEye.Tests
                 Assert.Matches(@"A  .+\n2\nB  .+\n1\nC  .+\n0", StandInGame.Screen);
 
                 StandInGame.Wait(31f);
-                Said(run, "2 of 3 votes");
-                Assert.Contains("It is done.", StandInGame.Screen);
+                Said(run, "en", "vote.result", "votes", "2", "total", "3");
+                Assert.Contains(Texts.Get("vote.done"), StandInGame.Screen);
 
                 StandInGame.Wait(10f);
                 Assert.Contains("Round open for 30 seconds. Chat writes A, B or C.", run.Host.Ae("vote"));

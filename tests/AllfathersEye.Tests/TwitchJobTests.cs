@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using AllfathersEye.Points;
 using AllfathersEye.Twitch;
 using Xunit;
 
@@ -46,7 +45,7 @@ namespace AllfathersEye.Tests
                 Assert.Equal("streamer", run.Auth.Login);
                 string saved = File.ReadAllText(run.TokenFile);
                 Assert.True(TwitchRun.Until(() => run.Said.Length == 1));
-                Assert.Equal(OutgoingChat.Sanitize(Texts.Get("chat.announce")), run.Said[0]);
+                Assert.Contains(run.Said[0], Said("en", "chat.announce"));
                 run.Say("drop");
                 Assert.True(TwitchRun.Until(() => run.Count("Reconnecting to Twitch") == 1 && run.Joined));
                 Thread.Sleep(500);
@@ -62,8 +61,8 @@ namespace AllfathersEye.Tests
                 // The streamer takes the app's access away on Twitch: the chat login is refused and not retried.
                 run.Say("revoke streamer");
                 run.Say("drop");
-                Assert.True(TwitchRun.Until(() => run.Client.State == ConnectionState.Failed));
-                Assert.Contains("Twitch rejected the login: Login authentication failed", run.Host.Log);
+                Assert.True(TwitchRun.Until(() => run.Client.State == ConnectionState.Failed
+                    && run.Count("Twitch rejected the login: Login authentication failed") == 1));
 
                 run.Host.Ae("twitch disconnect");
                 Assert.True(TwitchRun.Until(() => run.Auth.State == AuthState.NotConnected && !File.Exists(run.TokenFile)));
@@ -76,25 +75,26 @@ namespace AllfathersEye.Tests
             using (var run = new TwitchRun())
             {
                 ModConfig.ReminderMinutes.Value = 1;
+                // The reminder's minute counts from the first signed-in frame, before SignIn returns.
+                DateTime signingIn = DateTime.UtcNow;
                 run.SignIn();
-                DateTime signedIn = DateTime.UtcNow;
 
                 run.Say("say Ragnar !soul");
                 Assert.True(TwitchRun.Until(() => run.Said.Any(l => l.Contains("(reply to "))));
                 run.Say("say Ragnar !befehle");
-                string help = OutgoingChat.Sanitize(Texts.GetIn("de", "chat.help"));
-                Assert.True(TwitchRun.Until(() => run.Said.Any(l => l.StartsWith(help + " (reply to "))));
+                string[] help = Said("de", "chat.help");
+                Assert.True(TwitchRun.Until(() => run.Said.Any(l => help.Any(h => l.StartsWith(h + " (reply to ")))));
 
                 // Twenty viewers at once: the send bucket lets a burst through, then one every two seconds.
-                int before = run.Said.Length;
-                for (int i = 0; i < 20; i++) run.Say("say viewer" + i + " !soul");
-                Assert.True(TwitchRun.Until(() => run.Said.Length - before >= 10));
-                Assert.True(run.Said.Length - before < 20);
-                Assert.True(TwitchRun.Until(() => run.Said.Length - before == 20, 30));
+                Func<int> answered = () => run.Said.Count(l => l.Contains("viewer_") && l.Contains("(reply to "));
+                for (int i = 0; i < 20; i++) run.Say("say viewer_" + i + " !soul");
+                Assert.True(TwitchRun.Until(() => answered() >= 10));
+                Assert.True(answered() < 20);
+                Assert.True(TwitchRun.Until(() => answered() == 20, 30));
 
-                string reminder = OutgoingChat.Sanitize(Texts.Get("chat.reminder"));
-                Assert.True(TwitchRun.Until(() => run.Said.Contains(reminder), 75));
-                Assert.True(DateTime.UtcNow - signedIn > TimeSpan.FromMinutes(1));
+                string[] reminder = Said("en", "chat.reminder");
+                Assert.True(TwitchRun.Until(() => run.Said.Any(reminder.Contains), 75));
+                Assert.True(DateTime.UtcNow - signingIn > TimeSpan.FromMinutes(1));
             }
         }
 
@@ -184,15 +184,17 @@ namespace AllfathersEye.Tests
                 Expect(run, "raid Ulf 20", "ulf", Math.Min(20 * ModConfig.PointsPerRaider.Value, ModConfig.PointsPerRaidCap.Value > 0 ? ModConfig.PointsPerRaidCap.Value : int.MaxValue));
                 Expect(run, "cheer Thora 100 skål", "thora", 100 * ModConfig.PointsPerBit.Value + ModConfig.ChatBonusPoints.Value);
 
-                string[] lines =
-                {
-                    Texts.Get("raven.follow", "viewer", "Freya"), Texts.Get("raven.sub", "viewer", "Sigrid"),
-                    Texts.Get("raven.resub", "viewer", "Bjorn", "months", "6"), Texts.Get("raven.gifts", "viewer", "Astrid", "count", "3"),
-                    Texts.Get("raven.gift", "viewer", "Leif"), Texts.Get("raven.raid", "viewer", "Ulf", "count", "20"),
-                    Texts.Get("raven.cheer", "viewer", "Thora", "bits", "100"),
-                };
-                Assert.True(TwitchRun.Until(() => lines.All(TwitchRun.Heard.Contains), 20), string.Join(" | ", TwitchRun.Heard));
+                // Hugin has a line for each (the texts vary; each names the viewer and the number).
+                string[] news = { "Freya", "Sigrid", "Bjorn 6", "Astrid 3", "Leif", "Ulf 20", "Thora 100" };
+                Assert.True(TwitchRun.Until(() => news.All(n => TwitchRun.Heard.Any(h => n.Split(' ').All(h.Contains))), 20),
+                    string.Join(" | ", TwitchRun.Heard));
             }
+        }
+
+        // What the mod may say for a key: any of its variants, as sent.
+        private static string[] Said(string code, string key)
+        {
+            return Texts.VariantsOf(code, key).Select(OutgoingChat.Sanitize).ToArray();
         }
 
         private static void Expect(TwitchRun run, string line, string login, int points)

@@ -475,8 +475,7 @@ namespace AllfathersEye.Feed
             FeedAnchor anchor = ModConfig.FeedAnchorPosition.Value;
             bool fromRight = anchor == FeedAnchor.TopRight || anchor == FeedAnchor.BottomRight;
 
-            _style = PanelText.Styled(ModConfig.FeedUseGameFont.Value ? _font : null, ModConfig.FeedFontSize.Value,
-                PanelText.Ui(ink));
+            _style = PanelText.Styled(_font, ModConfig.FeedFontSize.Value, PanelText.Ui(ink));
             _style.richText = true;
             _style.wordWrap = true;
             _style.alignment = fromRight ? TextAnchor.UpperRight : TextAnchor.UpperLeft;

@@ -339,7 +339,7 @@ namespace AllfathersEye.Records
         {
             foreach (var candidate in table.m_availablePieces)
             {
-                if ((object)candidate == piece) return true;
+                if (candidate.Contains(piece)) return true;
             }
             return false;
         }

@@ -484,6 +484,7 @@ namespace AllfathersEye
             ChronicleStonePiece.Reset();
             BossProgress.Reset();
             _overlay.Reset();
+            _vote.Reset();
         }
 
         // The chat connection only exists while someone is actually in a

@@ -36,6 +36,8 @@ public static class GameContent
     {
         if (_built) return;
         _built = true;
+        // The game's own faces, loaded with its UI.
+        foreach (string face in new[] { "AveriaSerifLibre-Bold", "AveriaSerifLibre-Regular", "Norsebold", "Norse" }) new Font(face);
         Dictionary<string, string> en = Words["English"];
         en["KEY_Use"] = "E";
         // Creatures of the game that the stand-in world never spawns, named all the same.
