@@ -82,6 +82,25 @@ internal static class Program
             // A second player joins, and the game's own "setkey" (a beaten boss), for the shop's raids.
             case "player": StandInGame.AddPlayer(rest, new Vector3(30f, 0f, 20f)); Print(rest + " joined the world."); return false;
             case "setkey": ZoneSystem.instance.SetGlobalKey(rest); Print("Setting global key " + rest + "."); return false;
+            // What the streamer does in the game: travel, fight, build.
+            case "goto":
+                string[] at = rest.Split(' ');
+                Player.m_localPlayer.TeleportTo(new Vector3(Number(at[0]), 0f, Number(at[at.Length - 1])), Quaternion.identity, true);
+                return false;
+            case "kill": Print(Fight(rest, true)); return false;
+            case "die": Print(Fight(rest, false)); return false;
+            case "give": Player.m_localPlayer.GetInventory().AddItem(rest, 50, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false); return false;
+            case "build":
+                Player player = Player.m_localPlayer;
+                foreach (GameObject piece in player.m_buildPieces.m_pieces)
+                {
+                    if (piece.name != rest) continue;
+                    Print(player.PlacePiece(piece.GetComponent<Piece>(), player.transform.position + new Vector3(0f, 0f, 2f), Quaternion.identity) != null
+                        ? "Built " + rest + " two metres ahead." : "Could not build " + rest + ".");
+                    return false;
+                }
+                Print("The hammer has no piece " + rest + ".");
+                return false;
             case "wait":
                 float seconds;
                 if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds)) StandInGame.Wait(seconds);
@@ -106,6 +125,25 @@ internal static class Program
         }
         Print(StandInGame.Console(line));
         return false;
+    }
+
+    // The streamer kills the creature whose hover text holds the words, or dies to it.
+    private static string Fight(string words, bool streamerWins)
+    {
+        foreach (Character creature in Character.GetAllCharacters())
+        {
+            if (creature.IsPlayer() || creature.GetHoverName().IndexOf(words, StringComparison.OrdinalIgnoreCase) < 0) continue;
+            string name = creature.GetHoverName();
+            if (streamerWins) creature.Kill(Player.m_localPlayer);
+            else Player.m_localPlayer.Kill(creature);
+            return (streamerWins ? "Streamer killed " : "Streamer was killed by ") + name + ".";
+        }
+        return "No creature shows '" + words + "'.";
+    }
+
+    private static float Number(string text)
+    {
+        return float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static bool Reply(string text)
