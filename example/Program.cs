@@ -78,6 +78,22 @@ internal static class Program
             case "screen": Print(StandInGame.Screen); return false;
             case "config": _config = StandInGame.DrawConfig(); Print(_config); return false;
             case "leave": StandInGame.LeaveWorld(); Print("Left the world."); return false;
+            // The game closes and starts again in this process; the stand-in Twitch stays as it is.
+            case "restart":
+                StandInGame.Quit();
+                StandInGame.EnterWorld();
+                StandInGame.LoadPlugin<AllfathersEyePlugin>();
+                Print("The game started again.");
+                return false;
+            case "pins":
+                foreach (Minimap.PinData pin in Minimap.instance.m_pins) Print(pin.m_name + " at " + pin.m_pos);
+                Print(Minimap.instance.m_pins.Count + " pin(s).");
+                return false;
+            case "me": Print(Me()); return false;
+            case "hurt":
+                Player.m_localPlayer.Damage(new HitData { m_damage = Number(rest), m_point = Player.m_localPlayer.transform.position });
+                Print(Me().Split('\n')[0]);
+                return false;
             case "enter": StandInGame.EnterWorld(); Print("Entered the world."); return false;
             // A second player joins, and the game's own "setkey" (a beaten boss), for the shop's raids.
             case "player": StandInGame.AddPlayer(rest, new Vector3(30f, 0f, 20f)); Print(rest + " joined the world."); return false;
@@ -139,6 +155,18 @@ internal static class Program
             return (streamerWins ? "Streamer killed " : "Streamer was killed by ") + name + ".";
         }
         return "No creature shows '" + words + "'.";
+    }
+
+    // The streamer's health, inventory and status effects.
+    private static string Me()
+    {
+        Player player = Player.m_localPlayer;
+        var items = new List<string>();
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems()) items.Add(item.m_shared.m_name + " x" + item.m_stack);
+        var effects = new List<string>();
+        foreach (StatusEffect effect in player.GetSEMan().GetStatusEffects()) effects.Add(effect.name + " (" + Mathf.CeilToInt(effect.GetRemaningTime()) + " s)");
+        return "Health " + Mathf.CeilToInt(player.GetHealth()) + "/" + Mathf.CeilToInt(player.GetMaxHealth())
+            + "\nInventory: " + string.Join(", ", items) + "\nStatus effects: " + string.Join(", ", effects);
     }
 
     private static float Number(string text)

@@ -686,7 +686,9 @@ public sealed class NameAssigner : IChatHandler
             }
 
             var go = ZNetScene.instance.FindInstance(entry.Id);
-            var near = go != null && (go.transform.position - position).sqrMagnitude <= limit;
+            // A soul taken off its creature keeps wandering until it is placed.
+            var near = go != null && (go.transform.position - position).sqrMagnitude <= limit
+                       && string.Equals(NameStore.GetViewer(go.GetComponent<Character>()), entry.Viewer, StringComparison.OrdinalIgnoreCase);
 
             if (near) _wandering.Near(entry.Viewer);
             else _wandering.Away(entry.Viewer, entry.Token, entry.Channel, now);

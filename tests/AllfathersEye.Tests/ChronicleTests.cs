@@ -28,7 +28,15 @@ namespace AllfathersEye.Tests
                 StandInGame.Wait(9f);
                 Assert.Equal("A new subscriber!", Chat.instance.m_npcTexts.First().m_text);
 
-                foreach (string kind in new[] { "resub", "gift", "gifts", "raid", "cheer", "follow" })
+                // A burst is said in full, one piece of news after another.
+                foreach (string kind in new[] { "resub", "gift", "gifts" })
+                {
+                    host.Ae("raven " + kind);
+                }
+                StandInGame.Wait(40f);
+                Assert.Equal(3, Chat.instance.m_npcTexts.Count(t => t.m_text.Contains("News from the stream")));
+
+                foreach (string kind in new[] { "raid", "cheer", "follow" })
                 {
                     Assert.Contains("Hugin has it", host.Ae("raven " + kind));
                 }
@@ -55,6 +63,12 @@ namespace AllfathersEye.Tests
                 ModConfig.RavenEnabled.Value = false;
                 Assert.Contains("Enabled is off", host.Ae("raven sub"));
                 Assert.Contains("waiting news: 5", host.Ae("raven"));
+            }
+
+            // The game leaves the world before it closes, so the news went with it.
+            using (var host = new ModHost())
+            {
+                Assert.Contains("waiting news: 0", host.Ae("raven"));
             }
         }
 

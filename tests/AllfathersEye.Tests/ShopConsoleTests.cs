@@ -69,8 +69,14 @@ namespace AllfathersEye.Tests
 
                 StandInGame.Wait(21f);
                 Assert.Equal(1, Count("Hare"));
-                Assert.True(Count("Boar") >= 3);
+                int boars = Count("Boar");
+                Assert.True(boars >= 3);
                 Assert.DoesNotContain("Hare", StandInGame.Hover().Replace(tame.GetHoverName(), ""));
+
+                // Once the streamer is far away, the boars forget the fight and go too.
+                Assert.True(Player.m_localPlayer.TeleportTo(new UnityEngine.Vector3(500f, 0f, 0f), UnityEngine.Quaternion.identity, true));
+                StandInGame.Wait(21f);
+                Assert.Equal(boars - 3, Count("Boar"));
             }
         }
     }

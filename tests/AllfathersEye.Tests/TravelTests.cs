@@ -64,6 +64,24 @@ namespace AllfathersEye.Tests
 
                 StandInGame.Wait(60f);
                 Assert.Equal("Neck", PrefabOf("alice"));
+                Assert.Contains("alice followed the streamer into a new body: Neck", StandInGame.Screen);
+            }
+        }
+
+        [Fact]
+        public void Every_soul_taken_along_comes_home_to_the_creatures_left_behind()
+        {
+            using (var host = new ModHost())
+            {
+                string[] viewers = { "Ann", "Bo", "Cy", "Di", "Ed", "Flo" };
+                foreach (string viewer in viewers) host.Ae("test " + viewer);
+                StandInGame.Wait(1f);
+
+                Teleport(Far);
+                StandInGame.Wait(8f);
+                Teleport(Vector3.zero);
+                StandInGame.Wait(8f);
+                Assert.All(viewers, viewer => Assert.NotNull(NameStore.FindHolder(viewer)));
             }
         }
 

@@ -64,7 +64,11 @@ namespace UnityEngine
         /// <summary>The URLs asked to be opened, newest last (no browser here).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
 
-        public static void OpenURL(string url) { OpenedUrls.Add(url); }
+        public static void OpenURL(string url)
+        {
+            OpenedUrls.Add(url);
+            System.Console.WriteLine("[Browser] opens " + url);
+        }
         public static bool isPlaying => true;
         public static bool isBatchMode => true;
         public static bool isFocused => true;

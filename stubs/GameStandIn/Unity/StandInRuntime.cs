@@ -66,7 +66,7 @@ namespace UnityEngine
         /// <summary>The text drawn by the last completed OnGUI pass, one item a line.</summary>
         public static string ScreenText => _screen;
 
-        /// <summary>The next Button/Toggle drawn with exactly this text (or containing it) reports a press, once.</summary>
+        /// <summary>The next Button/Toggle drawn with exactly this text (or containing it) reports a press, once; a press that finds no button on the next draw is dropped.</summary>
         public static void Click(string text) { _clicks.Add(text); }
 
         private static Rect? _lastAt;
@@ -107,6 +107,7 @@ namespace UnityEngine
             {
                 _capture = before;
                 Event.current = previous;
+                _clicks.Clear();
             }
         }
 
@@ -413,6 +414,7 @@ namespace UnityEngine
             foreach (KeyCode key in _down.ToList())
                 GuiPass(drawers, new Event { type = EventType.KeyDown, keyCode = key }, false);
             GuiPass(drawers, new Event { type = EventType.Repaint }, true);
+            _clicks.Clear();
         }
 
         private static void GuiPass(List<MonoBehaviour> drawers, Event e, bool keep)

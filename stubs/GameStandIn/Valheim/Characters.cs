@@ -433,7 +433,20 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
+    // Further than this a creature loses sight of its target.
+    private const float ViewRange = 50f;
+
     private Character m_targetCreature;
+
+    // A creature forgets a target that is dead or far away.
+    private void Update()
+    {
+        if (m_targetCreature != null && (m_targetCreature.IsDead()
+            || Vector3.Distance(m_targetCreature.transform.position, transform.position) > ViewRange))
+        {
+            m_targetCreature = null;
+        }
+    }
 
     // Non-public in the game.
     public void SetTarget(Character attacker)

@@ -109,14 +109,16 @@ public static class StandInGame
         return plugin;
     }
 
+    // As in the game, the world is left first and the plugins see it go for a frame; then the game closes.
     public static void Quit()
     {
+        LeaveWorld();
+        Frame();
         foreach (BaseUnityPlugin plugin in _plugins)
         {
             if (plugin != null) Object.Destroy(plugin.gameObject);
         }
         _plugins.Clear();
-        LeaveWorld();
     }
 
     public static void Frame() { StandInRuntime.RunFrame(); }

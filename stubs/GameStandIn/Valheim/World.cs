@@ -398,6 +398,8 @@ public class Raven : MonoBehaviour
 
     public RavenText m_currentText;
     public bool m_hasTalked;
+    // What it said on this landing; m_currentText may have been swapped since.
+    private RavenText m_saidText;
     // Older game builds set this once the player had read the dialog; current ones have no such
     // state, so it stays false here.
     public bool m_dialogShown;
@@ -437,7 +439,7 @@ public class Raven : MonoBehaviour
     }
 
     // The raven lands by the player when it has something to tell, tells it, chatters a while and
-    // flies off again.
+    // flies off again; early when another text waits, so it lands again to tell that one.
     private void Update()
     {
         Player player = Player.m_localPlayer;
@@ -462,7 +464,7 @@ public class Raven : MonoBehaviour
             return;
         }
 
-        if (now >= m_talkedAt + m_idleTime)
+        if (now >= m_talkedAt + m_idleTime || HasUnsaidText(player))
         {
             FlyAway();
             return;
@@ -486,9 +488,19 @@ public class Raven : MonoBehaviour
         return best;
     }
 
+    private bool HasUnsaidText(Player player)
+    {
+        foreach (RavenText text in m_tempTexts)
+        {
+            if (text != m_saidText && (text.m_key.Length == 0 || !player.HaveSeenTutorial(text.m_key))) return true;
+        }
+        return false;
+    }
+
     private void Talk()
     {
         if (m_currentText == null) return;
+        m_saidText = m_currentText;
         if (m_currentText.m_key.Length > 0) Player.m_localPlayer.SetSeenTutorial(m_currentText.m_key);
         m_hasTalked = true;
         m_talkedAt = Time.time;
@@ -498,7 +510,8 @@ public class Raven : MonoBehaviour
 
     private void FlyAway()
     {
-        if (m_currentText != null && !m_currentText.m_static) m_tempTexts.Remove(m_currentText);
+        if (m_saidText != null && !m_saidText.m_static) m_tempTexts.Remove(m_saidText);
+        m_saidText = null;
         m_currentText = null;
         m_spawned = false;
         m_hasTalked = false;
