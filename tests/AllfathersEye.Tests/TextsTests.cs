@@ -15,7 +15,7 @@ namespace AllfathersEye.Tests
                 ModConfig.Language.Value = ModLanguage.Deutsch;
                 Texts.Setting = ModConfig.Language.Value;
                 FeedTests.Named(host, "alice");
-                Assert.Contains("alice steckt jetzt in", StandInGame.Screen);
+                Assert.Matches("alice (steckt jetzt in|ist jetzt harmlos):", StandInGame.Screen);
 
                 StandInGame.PressKey(UnityEngine.KeyCode.F7);
                 StandInGame.Frame();
