@@ -91,7 +91,9 @@ internal static class Program
                 return false;
             case "me": Print(Me()); return false;
             case "hurt":
-                Player.m_localPlayer.Damage(new HitData { m_damage = Number(rest), m_point = Player.m_localPlayer.transform.position });
+                float hp;
+                if (!Number(rest, out hp)) { Print("hurt <hp>"); return false; }
+                Player.m_localPlayer.Damage(new HitData { m_damage = hp, m_point = Player.m_localPlayer.transform.position });
                 Print(Me().Split('\n')[0]);
                 return false;
             case "enter": StandInGame.EnterWorld(); Print("Entered the world."); return false;
@@ -101,7 +103,9 @@ internal static class Program
             // What the streamer does in the game: travel, fight, build.
             case "goto":
                 string[] at = rest.Split(' ');
-                Player.m_localPlayer.TeleportTo(new Vector3(Number(at[0]), 0f, Number(at[at.Length - 1])), Quaternion.identity, true);
+                float x, z;
+                if (!Number(at[0], out x) || !Number(at[at.Length - 1], out z)) { Print("goto <x> <z>"); return false; }
+                Player.m_localPlayer.TeleportTo(new Vector3(x, 0f, z), Quaternion.identity, true);
                 return false;
             case "kill": Print(Fight(rest, true)); return false;
             case "die": Print(Fight(rest, false)); return false;
@@ -169,9 +173,9 @@ internal static class Program
             + "\nInventory: " + string.Join(", ", items) + "\nStatus effects: " + string.Join(", ", effects);
     }
 
-    private static float Number(string text)
+    private static bool Number(string text, out float number)
     {
-        return float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+        return float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
     }
 
     private static bool Reply(string text)

@@ -75,6 +75,11 @@ namespace AllfathersEye.Shop
                 rpc.Register<string, string, string, string, string, UnityEngine.Vector3>(RequestRpc, OnRequest);
                 rpc.Register<string, int, int>(ResultRpc, OnResult);
                 _registeredWith = rpc;
+                // Requests sent through the old RPC get no answer now: settled as unanswered.
+                foreach (var pending in _pending.Values)
+                {
+                    Announce(pending, PurchaseResult.HostSilent, 0);
+                }
                 _pending.Clear();
                 _budgets.Clear();
             }

@@ -436,8 +436,11 @@ namespace AllfathersEye
                 flags += NameAssigner.IsEligible(c) ? " FREE" : " skip";
                 Reply(args, "  " + Utils.GetPrefabName(c.gameObject) + " " + d.ToString("0.0") + "m" + flags);
             }
-            if (Scratch.Count > shown)
-                Reply(args, "  ... and " + (Scratch.Count - shown) + " more");
+            // Players are in range too but never listed, so they are not counted as more.
+            int more = -shown;
+            foreach (Character c in Scratch) { if (c != null && !c.IsPlayer()) more++; }
+            if (more > 0)
+                Reply(args, "  ... and " + more + " more");
             Scratch.Clear();
         }
 

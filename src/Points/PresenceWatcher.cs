@@ -229,6 +229,8 @@ namespace AllfathersEye.Points
 
             lock (_gate)
             {
+                // The channel changed while the check was out: the answer is about the old one.
+                if (!String.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase)) return;
                 if (outcome.Ok)
                 {
                     _live = live;

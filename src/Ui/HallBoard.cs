@@ -139,7 +139,7 @@ namespace AllfathersEye.Records
             float fixedHeight = 56f + _title.fontSize * 1.9f + 14f + 16f + FooterHeight() + 14f;
             float contentHeight = fixedHeight + MeasureSections(hall);
             float floor = Mathf.Min(240f, Screen.height * 0.28f);
-            float height = Mathf.Clamp(contentHeight, floor, Screen.height * 0.8f * scale);
+            float height = Mathf.Clamp(contentHeight, floor, Mathf.Min(Screen.height * 0.8f * scale, Screen.height));
 
             Rect card = new Rect(
                 (Screen.width - width) * 0.5f,

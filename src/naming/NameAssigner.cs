@@ -132,13 +132,12 @@ public sealed class NameAssigner : IChatHandler
         if (string.IsNullOrEmpty(viewer)) return;
 
         _wandering.Forget(viewer);
+        _registry.ReleaseClaim(viewer, ModConfig.NormalizedChannel);
 
         if (!_loginByViewer.TryGetValue(viewer, out var carried) || carried.Length == 0) return;
 
         _seenThisSession.Remove(carried);
         _rebirthUntil[carried] = Time.unscaledTime + Math.Max(0, ModConfig.RebirthCooldownSeconds.Value);
-
-        _registry.ReleaseClaim(viewer, ModConfig.NormalizedChannel);
     }
 
     /// <summary>

@@ -1,7 +1,8 @@
 // Stands in for the backend of the mod's Twitch extension, the overlay shop, at https://allfatherseye.example/mod/sync:
 // it keeps the catalog and the balances the mod sends while the overlay is watched, answers watched/needCatalog/needPoints
 // from what it holds, hands the mod the purchases viewers made in the overlay (typed here: "overlay buy <user id>
-// <action>") and prints the results the mod reports back. Served by the HttpsServer beside it.
+// <action>") and prints the results the mod reports back; "overlay down" has it answer 503 until "overlay up". Served by
+// the HttpsServer beside it.
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -20,6 +21,9 @@ namespace TwitchStandIn
 
         // Somebody has the overlay open on the stream.
         private bool _watched;
+
+        // The backend is down: every check-in gets a 503.
+        private bool _down;
 
         // The broadcaster's user id the mod checks in for; a new one starts from nothing.
         private string _channel = "";
@@ -59,6 +63,11 @@ namespace TwitchStandIn
                     case "buy":
                         Buy(words);
                         return true;
+                    case "down":
+                    case "up":
+                        _down = verb == "down";
+                        _print(_down ? "overlay: the backend answers 503 until 'overlay up'." : "overlay: the backend answers again.");
+                        return true;
                     default:
                         _print("overlay: " + (_watched ? "watched" : "not watched")
                             + " | channel " + (_channel.Length > 0 ? _channel : "(none yet)")
@@ -66,7 +75,7 @@ namespace TwitchStandIn
                                 + ", last check-in " + (int)(DateTime.UtcNow - _lastSyncUtc).TotalSeconds + "s ago")
                             + " | catalog " + _prices.Count + " action(s) | balances " + Describe(_balances)
                             + " | waiting purchases " + _queued.Count);
-                        _print("overlay: overlay open | overlay close | overlay buy <user id> <action>");
+                        _print("overlay: overlay open | overlay close | overlay buy <user id> <action> | overlay down | overlay up");
                         return true;
                 }
             }
@@ -113,6 +122,7 @@ namespace TwitchStandIn
 
             lock (_gate)
             {
+                if (_down) return HttpsReply.Error(503, "down");
                 string channel = Text(body, "channel");
                 if (channel != _channel)
                 {

@@ -151,6 +151,11 @@ namespace AllfathersEye.Tests
                 StandInGame.Frame();
                 Assert.True(host.Plugin.Board.IsDemo);
                 Assert.Contains("Example entries", StandInGame.Screen);
+                // At the largest scale the tablet still fits the screen, so a long list scrolls.
+                ModConfig.BoardScale.Value = 1.6f;
+                host.Ae("records demo 20");
+                StandInGame.Frame();
+                Assert.Contains(Texts.Get("board.scroll"), StandInGame.Screen);
                 Assert.Contains("Closed.", host.Ae("records close"));
                 Assert.False(host.Plugin.Board.IsOpen);
                 Assert.Contains("in hammer list: yes", host.Ae("records stone"));

@@ -198,6 +198,15 @@ namespace AllfathersEye.Tests
                 StandInGame.Wait(9f);
                 Said(run, "en", "shop.host_silent", "viewer", "carol", "action", "Raid");
                 Assert.Equal(2000, run.Balance("carol"));
+
+                // No answer comes through an RPC that was replaced while the request waited: settled at once.
+                run.Host.Chat("bob", "!raid");
+                run.Host.Chat("bob", "B");
+                Assert.Equal(1500, run.Balance("bob"));
+                new ZRoutedRpc(true, ZRoutedRpc.instance.m_id);
+                StandInGame.Frame();
+                Said(run, "en", "shop.host_silent", "viewer", "bob", "action", "Raid");
+                Assert.Equal(2000, run.Balance("bob"));
                 ZNet.instance.m_isServer = true;
             }
         }
@@ -257,6 +266,11 @@ namespace AllfathersEye.Tests
                 string id = Regex.Match(seen(@"balances received: \d+ alice=300"), @"(\d+) alice=").Groups[1].Value;
 
                 backend.HandleLine("overlay buy " + id + " wood");
+                // The backend is down when the result is due: the result waits for it.
+                Assert.True(TwitchRun.Until(() => run.Host.Log.Contains("alice bought wood")));
+                backend.HandleLine("overlay down");
+                Assert.True(TwitchRun.Until(() => run.Host.Log.Contains("the backend answered 503"), 20));
+                backend.HandleLine("overlay up");
                 seen(@"purchase p1 done");
                 Assert.Equal(250, run.Balance("alice"));
                 Assert.Equal(20, Player.m_localPlayer.GetInventory().CountItems("$item_wood"));

@@ -218,6 +218,10 @@ namespace AllfathersEye.Overlay
             string host;
             string token;
             string body;
+            bool full;
+            string sentCatalog;
+            int sentOutcomes;
+            List<KeyValuePair<string, KeyValuePair<string, int>>> sentPoints;
             lock (_gate)
             {
                 host = _host;
@@ -228,15 +232,12 @@ namespace AllfathersEye.Overlay
                 }
 
                 // Only a watched stream gets the full payload; what it
-                // carried is handed over once.
-                bool full = _watched;
+                // carried is handed over once, when the backend took it.
+                full = _watched;
                 body = BuildBody(full);
-                if (full)
-                {
-                    _points.Clear();
-                    _outcomes.Clear();
-                    _catalog = "";
-                }
+                sentCatalog = _catalog;
+                sentOutcomes = _outcomes.Count;
+                sentPoints = new List<KeyValuePair<string, KeyValuePair<string, int>>>(_points);
             }
 
             HttpsClient.Response response = HttpsClient.PostJson(
@@ -247,6 +248,27 @@ namespace AllfathersEye.Overlay
                 Complain("the backend answered " + response.StatusCode.ToString()
                     + (response.StatusCode == 401 ? " - check the token on both sides" : ""));
                 return true;
+            }
+
+            if (full)
+            {
+                lock (_gate)
+                {
+                    // What changed while the request was out goes with the next one.
+                    foreach (KeyValuePair<string, KeyValuePair<string, int>> sent in sentPoints)
+                    {
+                        KeyValuePair<string, int> current;
+                        if (_points.TryGetValue(sent.Key, out current) && current.Equals(sent.Value))
+                        {
+                            _points.Remove(sent.Key);
+                        }
+                    }
+                    _outcomes.RemoveRange(0, Math.Min(sentOutcomes, _outcomes.Count));
+                    if (string.Equals(_catalog, sentCatalog, StringComparison.Ordinal))
+                    {
+                        _catalog = "";
+                    }
+                }
             }
 
             Absorb(response.Body);

@@ -38,7 +38,8 @@ namespace AllfathersEye.Overlay
                 return;
             }
 
-            if (!fresh)
+            string owner;
+            if (!fresh && _idByLogin.TryGetValue(known, out owner) && owner == userId)
             {
                 // They renamed: the old login may now belong to a stranger.
                 _idByLogin.Remove(known);
@@ -58,7 +59,10 @@ namespace AllfathersEye.Overlay
                 if (_loginById.TryGetValue(oldest, out oldLogin))
                 {
                     _loginById.Remove(oldest);
-                    _idByLogin.Remove(oldLogin);
+                    if (_idByLogin.TryGetValue(oldLogin, out owner) && owner == oldest)
+                    {
+                        _idByLogin.Remove(oldLogin);
+                    }
                 }
             }
         }

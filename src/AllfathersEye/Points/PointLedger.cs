@@ -260,6 +260,8 @@ namespace AllfathersEye.Points
                 ViewerAccount account = pair.Value;
                 if (account.Points > 0) continue;
                 if (account.LastSeenUtc > cutoffUtc) continue;
+                // The one-time follow payment is remembered, or it could be claimed again.
+                if (account.FollowPaidUtc > DateTime.MinValue) continue;
                 if (stale == null) stale = new List<string>();
                 stale.Add(pair.Key);
             }

@@ -17,7 +17,7 @@ namespace AllfathersEye.Shop
         /// <summary>Names past this length make the chat line unreadable.</summary>
         private const int MaxNameLength = 24;
 
-        public static List<RaidTarget> List()
+        public static List<RaidTarget> List(int most = 8)
         {
             var targets = new List<RaidTarget>(4);
 
@@ -42,14 +42,14 @@ namespace AllfathersEye.Shop
             }
 
             // GetPlayerList hands back the server's internal collection. Sort a copy, and only the
-            // first eight: that is what a chat line holds.
+            // first eight unless asked for more: that is what a chat line holds.
             var sorted = new List<ZNet.PlayerInfo>(players);
             sorted.Sort(delegate(ZNet.PlayerInfo a, ZNet.PlayerInfo b)
             {
                 return string.Compare(a.m_name ?? "", b.m_name ?? "", StringComparison.Ordinal);
             });
 
-            for (var i = 0; i < sorted.Count && targets.Count < 8; i++)
+            for (var i = 0; i < sorted.Count && targets.Count < most; i++)
             {
                 var name = Clean(sorted[i].m_name);
                 if (name.Length == 0)
@@ -77,7 +77,7 @@ namespace AllfathersEye.Shop
                 return false;
             }
 
-            var targets = List();
+            var targets = List(int.MaxValue);
             for (var i = 0; i < targets.Count; i++)
             {
                 if (string.Equals(targets[i].Name, wanted, StringComparison.OrdinalIgnoreCase))

@@ -54,14 +54,15 @@ namespace AllfathersEye.Shop
         }
 
         // Whether something sits just above the point. A raycast for the mask rather than Physics.OverlapSphere with a
-        // Collider[] array: the latter allocates on every probe, this does not.
+        // Collider[] array: the latter allocates on every probe, this does not. It starts a metre below the point: the
+        // floor probe comes down from above and may have landed on the roof itself, which this then hits from below.
         private static bool IsUnderRoof(Vector3 point)
         {
             int mask = RoofMask();
             if (mask == 0) { return false; }
             try
             {
-                return Physics.Raycast(point + Vector3.up * 0.5f, Vector3.up, RoofProbeHeight, mask);
+                return Physics.Raycast(point + Vector3.down, Vector3.up, RoofProbeHeight + 1f, mask);
             }
             catch (Exception)
             {

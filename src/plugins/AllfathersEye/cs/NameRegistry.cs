@@ -230,6 +230,7 @@ namespace AllfathersEye.Naming
         _silences++;
         if (_silences == SilencesBeforeStandDown)
         {
+          _silences = 0;
           _standDownUntil = now + StandDownSeconds;
           _log.LogInfo("The host is not answering claim requests - handing out names locally for now.");
         }
