@@ -123,7 +123,7 @@ internal static class Program
                 return false;
             case "wait":
                 float seconds;
-                if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds)) StandInGame.Wait(seconds);
+                if (Number(rest, out seconds)) StandInGame.Wait(seconds);
                 else Print("wait <seconds>");
                 return false;
             case "key":

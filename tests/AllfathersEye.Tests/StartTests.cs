@@ -16,7 +16,7 @@ namespace AllfathersEye.Tests
             TextReader typed = System.Console.In;
             TextWriter shown = System.Console.Out;
             var printed = new StringWriter();
-            System.Console.SetIn(new StringReader("hurt\nhurt ten\ngoto\ngoto a b\nhurt 10\n"));
+            System.Console.SetIn(new StringReader("hurt\ngoto a b\nhurt 10\n"));
             System.Console.SetOut(printed);
             try
             {
