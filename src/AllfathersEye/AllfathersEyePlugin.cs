@@ -491,8 +491,8 @@ namespace AllfathersEye
         // world with a channel configured.
         void UpdateClientLifecycle(bool inWorld)
         {
-            string mgrChannel = ModConfig.NormalizedChannel;
-            bool wantConnection = inWorld && ModConfig.Enabled.Value && mgrChannel.Length > 0;
+            string channel = ModConfig.NormalizedChannel;
+            bool wantConnection = inWorld && ModConfig.Enabled.Value && channel.Length > 0;
             if (!wantConnection)
             {
                 if (_client != null)
@@ -510,7 +510,7 @@ namespace AllfathersEye
             StopClient();
             _connectionSettingsDirty = false;
             _client = new TwitchChatClient(
-                mgrChannel,
+                channel,
                 _auth.GetAccessTokenForChat(),
                 _auth.Login,
                 TlsPolicy,

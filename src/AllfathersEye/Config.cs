@@ -1675,8 +1675,8 @@ namespace AllfathersEye
                 var plugin = AllfathersEyePlugin.Instance;
                 if (plugin != null)
                 {
-                    int cleared;
-                    plugin.ResetCreatures(out cleared);
+                    int refused;
+                    plugin.ResetCreatures(out refused);
                 }
                 ResetCreatures.Value = false;
             };

@@ -322,9 +322,9 @@ public sealed class NameAssigner : IChatHandler
             _candidates.RemoveAt(pickIndex);
 
             // The registry is asked first; its answer comes back through OnClaimSettled.
-            var id = target.m_nview != null ? target.m_nview.GetZDO() : null;
+            var zdo = target.m_nview != null ? target.m_nview.GetZDO() : null;
             _asked.Add(viewer);
-            if (id != null && _registry.Ask(viewer, channel, id.m_uid, NameStore.BindingNow()))
+            if (zdo != null && _registry.Ask(viewer, channel, zdo.m_uid, NameStore.BindingNow()))
             {
                 assigned += 1;
                 continue;
@@ -489,7 +489,7 @@ public sealed class NameAssigner : IChatHandler
             }
 
             var target = _candidates[pickIndex];
-            var was = NameToken(target);
+            var token = NameToken(target);
 
             if (!NameStore.TryAssign(target, entry.Viewer, entry.Channel, out var failure))
             {
@@ -506,10 +506,10 @@ public sealed class NameAssigner : IChatHandler
             _registry.NoteMove(entry.Viewer, entry.Channel, target.m_nview.GetZDO().m_uid, NameStore.GetBound(target));
 
             // The same species is not news worth a line in chat.
-            if (!string.Equals(entry.Token, was, StringComparison.Ordinal))
+            if (!string.Equals(entry.Token, token, StringComparison.Ordinal))
             {
                 _network.Broadcast(FeedEventKind.SoulMoved, entry.Viewer, entry.Channel,
-                    was, target.m_nview.GetZDO().m_uid);
+                    token, target.m_nview.GetZDO().m_uid);
                 SendToChat(Texts.Get("chat.soul_moved", "viewer", entry.Viewer,
                     "creature", LocalizedName(target)));
             }

@@ -167,13 +167,13 @@ namespace AllfathersEye.Patches
                     return "";
                 }
 
-                string key = Epithets.Best(record);
-                if (key.Length == 0)
+                string id = Epithets.Best(record);
+                if (id.Length == 0)
                 {
                     return "";
                 }
 
-                string epithet = Texts.Get(Epithets.KeyOf(key));
+                string epithet = Texts.Get(Epithets.KeyOf(id));
                 return epithet.Length > 0 ? " " + epithet : "";
             }
             catch (System.Exception)

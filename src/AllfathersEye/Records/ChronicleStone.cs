@@ -158,8 +158,8 @@ namespace AllfathersEye.Records
             // A piece with no icon drops out of the build menu, so borrow the base's.
             if (piece.m_icon == null)
             {
-                var pieceIcon = basePrefab.GetComponent<Piece>();
-                if (pieceIcon != null) piece.m_icon = pieceIcon.m_icon;
+                var basePiece = basePrefab.GetComponent<Piece>();
+                if (basePiece != null) piece.m_icon = basePiece.m_icon;
             }
 
             _prefab = clone;

@@ -256,9 +256,9 @@ namespace AllfathersEye.Records
         private static string EpithetOf(ViewerRecord record)
         {
             if (!ModConfig.ShowEpithets.Value) return "";
-            string kind = Epithets.Best(record);
-            if (kind.Length == 0) return "";
-            string text = Texts.Get(Epithets.KeyOf(kind));
+            string id = Epithets.Best(record);
+            if (id.Length == 0) return "";
+            string text = Texts.Get(Epithets.KeyOf(id));
             return text.Length > 0 ? " " + text : "";
         }
 
@@ -386,7 +386,7 @@ namespace AllfathersEye.Records
                 "Grimnir", "Sigrun", "Halvard", "Thrud", "Eivor",
             };
 
-            string[] deaths =
+            string[] creatures =
             {
                 "$enemy_wolf", "$enemy_boar", "$enemy_greydwarfshaman", "$enemy_troll",
                 "$enemy_skeleton", "$enemy_draugr", "$enemy_wraith", "$enemy_surtling",
@@ -407,7 +407,7 @@ namespace AllfathersEye.Records
                 {
                     Viewer = names[i],
                     LongestLifeSeconds = longest,
-                    LongestLifeCreature = deaths[i],
+                    LongestLifeCreature = creatures[i],
                     TotalSeconds = longest + ((i * 13) % 7) * 900 + lives * 120,
                     StreamerKills = ((i * 3) % 5 == 0) ? 1 + (i * 7) % 6 : 0,
                     Incarnations = lives,

@@ -357,7 +357,7 @@ namespace AllfathersEye.Twitch
             string grantedScopes = Json.Get(json, "scopes");
             int expiresIn = Json.GetInt(json, "expires_in", tokens.ExpiresInSeconds);
 
-            bool identityChanged = login.Length > 0 && !string.Equals(login, tokens.Login, StringComparison.Ordinal);
+            bool loginChanged = login.Length > 0 && !string.Equals(login, tokens.Login, StringComparison.Ordinal);
             bool idChanged = userId.Length > 0 && !string.Equals(userId, tokens.UserId, StringComparison.Ordinal);
             bool scopesChanged = grantedScopes.Length > 0
                 && !string.Equals(grantedScopes, tokens.Scopes, StringComparison.Ordinal);
@@ -366,7 +366,7 @@ namespace AllfathersEye.Twitch
             tokens.Scopes = grantedScopes.Length > 0 ? grantedScopes : tokens.Scopes;
             tokens.ExpiresInSeconds = expiresIn;
             tokens.ObtainedUtc = DateTime.UtcNow;
-            if (identityChanged || idChanged || scopesChanged)
+            if (loginChanged || idChanged || scopesChanged)
             {
                 try { TokenStore.Save(tokens); }
                 catch (Exception ex) { _log(ChatLogLevel.Warning, "Could not save the Twitch account details: " + Describe(ex)); }
