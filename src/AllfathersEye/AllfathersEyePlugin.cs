@@ -425,7 +425,7 @@ namespace AllfathersEye
 
             bool points = ModConfig.PointsEnabled.Value && ModConfig.ShopEnabled.Value;
             string uid = points ? _auth.UserId : "";
-            _overlay.Configure(points ? "allfatherseye.example" : "", "YOUR_OVERLAY_CLIENT_ID", uid, Player.m_localPlayer != null);
+            _overlay.Configure(points ? ModConfig.OverlayHost : "", "YOUR_OVERLAY_CLIENT_ID", uid, Player.m_localPlayer != null);
             if (!points || uid.Length == 0)
             {
                 return;

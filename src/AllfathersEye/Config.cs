@@ -1715,7 +1715,7 @@ namespace AllfathersEye
                             : "Reading chat, and allowed to write. / Liest den Chat mit und darf schreiben."
                     );
                     // A token saved before points existed is silently missing the lurker permission, and the server then refuses the call with a reason nobody reads. Saying so beside the account status is the only place a viewer looks.
-                    if (!auth.HasScope("moderator:read:chatters"))
+                    if (!auth.HasScope(TwitchAuth.ChattersScope))
                     {
                         GUILayout.Label(
                             "This sign-in is older than the viewer-points feature, so silent viewers cannot be "

@@ -88,7 +88,7 @@ namespace AllfathersEye
             Twitch.TwitchChatClient client = plugin.Client;
             string channel = ModConfig.NormalizedChannel;
 
-            Reply(args, "Allfather's Eye 0.27.4"
+            Reply(args, AllfathersEyePlugin.ModName + " " + AllfathersEyePlugin.ModVersion
                 + " | enabled: " + ModConfig.Enabled.Value
                 + " | assignment: " + (assigner.Paused ? "PAUSED" : "running")
                 + " | feed: " + (ModConfig.FeedEnabled.Value ? "on" : "off") + "/" + ModConfig.FeedScopeSetting.Value

@@ -21,9 +21,9 @@ namespace AllfathersEye.Naming
     //  0 means nothing has been bound.
     public const string BoundKey = "AllfathersEye_Bound";
 
-    public static readonly int ViewerHash = "AllfathersEye_Viewer".GetStableHashCode();
-    public static readonly int ChannelHash = "AllfathersEye_Channel".GetStableHashCode();
-    public static readonly int BoundHash = "AllfathersEye_Bound".GetStableHashCode();
+    public static readonly int ViewerHash = ViewerKey.GetStableHashCode();
+    public static readonly int ChannelHash = ChannelKey.GetStableHashCode();
+    public static readonly int BoundHash = BoundKey.GetStableHashCode();
 
     //  viewer (any case) -> creature id.
     private static readonly Dictionary<string, ZDOID> Index =

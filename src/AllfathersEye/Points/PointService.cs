@@ -96,7 +96,7 @@ namespace AllfathersEye.Points
             get
             {
                 if (_auth == null || !_auth.IsConnected) return false;
-                return !_auth.HasScope("moderator:read:chatters");
+                return !_auth.HasScope(TwitchAuth.ChattersScope);
             }
         }
 

@@ -256,7 +256,7 @@ namespace AllfathersEye.Points
                 return;
             }
 
-            if (!_auth.HasScope("moderator:read:chatters"))
+            if (!_auth.HasScope(TwitchAuth.ChattersScope))
             {
                 // The sign-in predates this permission.
                 lock (_gate)
@@ -320,7 +320,7 @@ namespace AllfathersEye.Points
                 return;
             }
 
-            if (!_auth.HasScope("moderator:read:followers"))
+            if (!_auth.HasScope(TwitchAuth.FollowersScope))
             {
                 lock (_gate)
                 {
@@ -386,7 +386,7 @@ namespace AllfathersEye.Points
         /// <summary>The state of the follower watch, for 'ae follows'.</summary>
         public string DescribeFollows()
         {
-            bool scope = _auth != null && _auth.HasScope("moderator:read:followers");
+            bool scope = _auth != null && _auth.HasScope(TwitchAuth.FollowersScope);
             string userId = _auth != null ? _auth.UserId : "";
             bool connected = _auth != null && _auth.IsConnected;
             lock (_gate)

@@ -21,7 +21,7 @@ namespace AllfathersEye.Records
             if (record == null) return list;
 
             // One entry per axis at most, from the highest threshold reached.
-            Rank(list, record.LongestLifeSeconds, new[] { 10800, GentleSeconds, 30 * 60, 10 * 60 }, new[] { "neverending", "stormdefier", "rootfast", "toughshank" }, new[] { 90, 70, 45, 20 });
+            Rank(list, record.LongestLifeSeconds, new[] { 10800, 60 * 60, 30 * 60, 10 * 60 }, new[] { "neverending", "stormdefier", "rootfast", "toughshank" }, new[] { 90, 70, 45, 20 });
             Rank(list, record.StreamerKills, new[] { 25, PreySlain, 3, 1 }, new[] { "nightterror", "bonebreaker", "bladetooth", "firstblood" }, new[] { 95, 75, 50, 25 });
             Rank(list, record.Incarnations, new[] { 40, 15, 5 }, new[] { "graveless", "restless", "comeback" }, new[] { 80, 55, 30 });
 

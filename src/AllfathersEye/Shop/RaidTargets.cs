@@ -17,7 +17,7 @@ namespace AllfathersEye.Shop
         /// <summary>Names past this length make the chat line unreadable.</summary>
         private const int MaxNameLength = 24;
 
-        public static List<RaidTarget> List(int most = 8)
+        public static List<RaidTarget> List(int most = RaidAnswer.MaxTargets)
         {
             var targets = new List<RaidTarget>(4);
 

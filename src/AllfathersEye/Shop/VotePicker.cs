@@ -29,7 +29,7 @@ namespace AllfathersEye.Shop
         public static List<VoteOption> Pick(VoteMood mood, BossTier reached, int maxPrice,
             Func<ActionDefinition, int> priceOf, Func<ActionDefinition, bool> enabledOf, Random luck, List<VoteOption> into)
         {
-            List<VoteOption> options = into ?? new List<VoteOption>(3);
+            List<VoteOption> options = into ?? new List<VoteOption>(VoteRound.OptionCount);
             options.Clear();
 
             List<ActionDefinition> eligible = new List<ActionDefinition>(32);
@@ -43,7 +43,7 @@ namespace AllfathersEye.Shop
             }
             if (eligible.Count == 0) { return options; }
 
-            List<ActionDefinition> chosen = new List<ActionDefinition>(3);
+            List<ActionDefinition> chosen = new List<ActionDefinition>(VoteRound.OptionCount);
 
             if (mood == VoteMood.Mixed)
             {
@@ -58,7 +58,7 @@ namespace AllfathersEye.Shop
             else
             {
                 ShopCategory only = ToCategory(mood);
-                while (chosen.Count < 3)
+                while (chosen.Count < VoteRound.OptionCount)
                 {
                     ActionDefinition pick = TakeOne(eligible, only, chosen, luck);
                     if (pick == null) { break; }
@@ -68,7 +68,7 @@ namespace AllfathersEye.Shop
 
             // A category can come up short, and "fewer than three that are sayable" is not a dead poll: the whole catalog the
             // mood asked for may simply not be the catalog the player has unlocked. Top up from anywhere that is left.
-            while (chosen.Count < 3)
+            while (chosen.Count < VoteRound.OptionCount)
             {
                 ActionDefinition pick = TakeAny(eligible, chosen, luck);
                 if (pick == null) { break; }

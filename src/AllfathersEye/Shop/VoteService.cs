@@ -33,7 +33,7 @@ namespace AllfathersEye.Shop
         private string _resultActionId = "";
 
         private readonly System.Random _luck = new System.Random();
-        private readonly List<VoteOption> _options = new List<VoteOption>(3);
+        private readonly List<VoteOption> _options = new List<VoteOption>(VoteRound.OptionCount);
 
         public VoteService(ManualLogSource log, Func<TwitchChatClient> client, ShopService shop)
         {
