@@ -106,9 +106,8 @@ namespace AllfathersEye
                 Reply(args, "Channel: #" + channel + " | connection: " + conn + " (" + auth + ") | messages received: " + received);
             }
 
-            AllfathersEyePlugin ownerPlugin = AllfathersEyePlugin.Instance;
             Reply(args, "Twitch account: " + (plugin != null && plugin.Auth != null ? plugin.Auth.State + (plugin.Auth.Login.Length > 0 ? " (" + plugin.Auth.Login + ")" : "") : "unknown"));
-            Reply(args, "Feed RPC: " + (ownerPlugin != null && ownerPlugin.Network != null && ownerPlugin.Network.IsRegistered
+            Reply(args, "Feed RPC: " + (plugin.Network != null && plugin.Network.IsRegistered
                 ? "registered (events go to all players)"
                 : "not registered (events stay local)"));
 

@@ -298,8 +298,7 @@ namespace AllfathersEye.Points
 
         private void Credit(ViewerAccount account, int amount)
         {
-            long next = (long)account.Points + amount;
-            account.Points = Clamp(next);
+            account.Points = Clamp((long)account.Points + amount);
             IsDirty = true;
         }
 

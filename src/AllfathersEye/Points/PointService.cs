@@ -342,8 +342,7 @@ namespace AllfathersEye.Points
             // No lurker list to read, whether because the sign-in predates the
             // permission or Twitch refused it. So only those who have spoken within
             // the presence window are paid.
-            int windowMinutes = Math.Max(1, ModConfig.PresenceWindowMinutes.Value);
-            TimeSpan window = TimeSpan.FromMinutes(windowMinutes);
+            TimeSpan window = TimeSpan.FromMinutes(Math.Max(1, ModConfig.PresenceWindowMinutes.Value));
             var recent = new List<string>();
             foreach (ViewerAccount account in _ledger.Accounts)
             {

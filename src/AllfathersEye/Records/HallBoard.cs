@@ -118,8 +118,7 @@ namespace AllfathersEye.Records
 
             // Never closer than the interact range, so the board stays open wherever
             // interacting still works.
-            float interactRange = player.m_maxInteractDistance;
-            float range = Mathf.Max(Mathf.Max(1f, ModConfig.BoardCloseDistance.Value), interactRange + 1f);
+            float range = Mathf.Max(Mathf.Max(1f, ModConfig.BoardCloseDistance.Value), player.m_maxInteractDistance + 1f);
             if ((player.transform.position - _anchor).sqrMagnitude > range * range) Close();
         }
 

@@ -305,8 +305,7 @@ namespace AllfathersEye.Shop
         {
             int broken = 0;
             int skipped = 0;
-            bool dataAvailable = ZNetScene.instance != null;
-            if (!dataAvailable)
+            if (ZNetScene.instance == null)
             {
                 report("Not in a world. Items can be checked from here; creatures cannot.");
             }

@@ -100,7 +100,7 @@ namespace AllfathersEye.Shop
             if (lifetimeMinutes <= 0) { return; }
             if (ZNetScene.instance == null) { return; }
 
-            long cutoff = NowUnix() - (long)lifetimeMinutes * 60L;
+            long cutoff = NowUnix() - lifetimeMinutes * 60L;
             List<Character> all = Character.GetAllCharacters();
             if (all == null) { return; }
 

@@ -19,7 +19,7 @@ namespace AllfathersEye.Shop
         {
             if (action == null || !enabled) { return false; }
             if (action.NeverInVote) { return false; }
-            if ((int)action.UnlockedAt > (int)reached) { return false; }
+            if (action.UnlockedAt > reached) { return false; }
             return maxPrice <= 0 || price <= maxPrice;
         }
 

@@ -70,8 +70,7 @@ namespace AllfathersEye.Twitch
                 };
 
                 DateTime obtained;
-                string obtainedRaw = Json.Get(fields, "obtained_utc");
-                if (DateTime.TryParse(obtainedRaw, CultureInfo.InvariantCulture,
+                if (DateTime.TryParse(Json.Get(fields, "obtained_utc"), CultureInfo.InvariantCulture,
                         DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out obtained))
                 {
                     t.ObtainedUtc = obtained;
