@@ -229,7 +229,7 @@ namespace AllfathersEye.Naming
             // One at a time.
             Withdraw();
 
-            // Raven.AddTempText(settingsKey, topic, text, item, notify)
+            // Raven.AddTempText(key, topic, text, label, munin)
             Raven.AddTempText("", headline, text, "", false);
 
             List<Raven.RavenText> queued = Raven.m_tempTexts;

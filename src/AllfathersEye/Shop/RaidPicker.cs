@@ -42,7 +42,7 @@ namespace AllfathersEye.Shop
                 return Eligible[Rng(Eligible.Count)];
             }
 
-            // Find the most advanced tier among the eligible raids. Easy aims one tier lower and
+            // Find the most advanced tier among the eligible raids. Gentle aims one tier lower and
             // takes the highest tier at or below that; with nothing there it falls back to the top.
             var top = 0;
             for (var i = 0; i < Eligible.Count; i++)

@@ -10,7 +10,7 @@ namespace AllfathersEye.Shop
     public static class VotePicker
     {
         // Which actions may be put to a vote. The same three gates the shop uses to offer an action at all
-        // (ActionDefinition.UnlockedAt, ShopService.PriceFor, ShopService.IsEnabled), and for the same reason: a poll
+        // (ActionDefinition.UnlockedAt, ModConfig.ShopPrice, ModConfig.ShopActionEnabled), and for the same reason: a poll
         // that can offer a boss to a player who has not beaten one, or one the operator has switched off, is offering
         // something the room is not allowed to ask for. The counts are not a vote input on purpose. A poll that cannot
         // offer a heal because the player is already full would say nothing while the countdown runs, and "be quiet"

@@ -110,7 +110,7 @@ namespace AllfathersEye.Shop
             Start();
         }
 
-        // "/av vote" - run one now. Returns "" on success or the reason it could not.
+        // "ae vote" - run one now. Returns "" on success or the reason it could not.
         public string StartNow()
         {
             if (!Enabled) return "The vote is off. Turn on 14 - Vote -> Enabled.";
